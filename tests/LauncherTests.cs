@@ -84,6 +84,18 @@ public sealed class LauncherTests : IDisposable {
         Assert.Empty(LocalFiles.Folders(Path.Combine(folder, "missing")));
     }
 
+    [Fact]
+    public void MetricsShowTheLastSampleOrWaitForOne() {
+        var runtime = new Runtime(folder, Path.Combine(folder, "launcher.json"));
+        runtime.Options.Install = folder;
+        string log = runtime.RunPath("user", "log", "eden_log.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(log));
+        File.WriteAllText(log, "Vulkan device ready\n");
+        Assert.Equal("Waiting for the first 600 Vulkan presents.", runtime.Metrics());
+        File.AppendAllText(log, "last 600 presents: frame 33333 us (max 50000, 0 over 100 ms)\nlast 600 presents: frame 16667 us (max 120000, 2 over 100 ms)\nshutting down\n");
+        Assert.Equal("Last session  ·  60.0 FPS  ·  16.67 ms mean  ·  120.0 ms peak  ·  2 over 100 ms", runtime.Metrics());
+    }
+
     private static Dictionary<string, object> Status(string json) { return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json); }
     private static Dictionary<string, object> Running(string step, int percent) { return Status("{\"state\":\"running\",\"step\":\"" + step + "\",\"progress\":{\"percent\":" + percent + "}}"); }
 

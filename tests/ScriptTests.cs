@@ -1,0 +1,96 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using Xunit;
+
+namespace MonadoNext.Tests {
+/// <summary>
+/// Runs the real tools/ scripts through Runtime as the launcher calls them, on a root of their
+/// own: tools/ copied, and .local/xcde-baseline linked to the runtime release's stand-in. The
+/// stand-in Windows PowerShell host is found under the current directory, stubs/.
+/// </summary>
+public sealed class ScriptTests : IDisposable {
+    private static readonly string Repo = FindRepo(AppDomain.CurrentDomain.BaseDirectory);
+    private readonly string root = Path.Combine(Path.GetTempPath(), "monado-scripts-" + Guid.NewGuid().ToString("N"));
+    private readonly Runtime runtime;
+
+    public ScriptTests() {
+        Environment.CurrentDirectory = Path.Combine(Repo, "stubs");
+        Directory.CreateDirectory(Path.Combine(root, "tools"));
+        Directory.CreateDirectory(Path.Combine(root, ".local"));
+        foreach (string file in Directory.GetFiles(Path.Combine(Repo, "tools"))) File.Copy(file, Path.Combine(root, "tools", Path.GetFileName(file)));
+        Process.Start("ln", "-s \"" + Path.Combine(Repo, "stubs", "xcde-baseline") + "\" \"" + Path.Combine(root, ".local", "xcde-baseline") + "\"").WaitForExit();
+        runtime = new Runtime(root, Path.Combine(root, "launcher.json"));
+        runtime.Options.Install = Path.Combine(root, "Game files");
+    }
+    public void Dispose() { Directory.Delete(root, true); }
+    private static string FindRepo(string folder) { return Directory.Exists(Path.Combine(folder, "stubs")) ? folder : FindRepo(Path.GetDirectoryName(folder.TrimEnd('/'))); }
+
+    private string PowerShell(string script, params string[] arguments) { return runtime.PowerShell(script, arguments).GetAwaiter().GetResult(); }
+    private string Nup(byte[] contents) { string file = Path.Combine(root, "my game.nup"); File.WriteAllBytes(file, contents); return file; }
+    private string Build(params string[] extra) {
+        string nup = File.Exists(Path.Combine(root, "my game.nup")) ? Path.Combine(root, "my game.nup") : Nup(new byte[] { 1, 2, 3 });
+        return PowerShell("Build-Game.ps1", new[] { "-InstallDirectory", runtime.Options.Install, "-Nup", nup }.Concat(extra).ToArray());
+    }
+    private static string BuildId(byte[] contents) {
+        using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(contents)).Replace("-", "").Substring(0, 16);
+    }
+    private string[] Log() { return File.ReadAllLines(runtime.RunPath("user", "log", "eden_log.txt")); }
+
+    [Fact]
+    public void BuildMakesTheInstallReadyWithTheNupsBuildId() {
+        byte[] contents = Enumerable.Range(0, 3 << 20).Select(i => (byte)(i * 7)).ToArray();
+        Nup(contents);
+        DateTime started = DateTime.UtcNow;
+        Build();
+        Assert.True(runtime.Ready);
+        Assert.Equal("done", runtime.ReadBuildStatus(started)["state"]);
+        Assert.Equal("XCDE_BUILD_ID=" + BuildId(contents), File.ReadAllText(runtime.RunPath("launch.env")).Trim());
+        Assert.True(File.Exists(runtime.RunPath("user", "streamline", "sl.interposer.dll")));
+        runtime.Options.Install = Path.Combine(root, "Without DLSS");
+        Build("-NoStreamline");
+        Assert.True(runtime.Ready);
+        Assert.False(File.Exists(runtime.RunPath("user", "streamline", "sl.interposer.dll")));
+    }
+
+    [Fact]
+    public void CheckOnlyPrintsTheBuildIdAndInstallsNothing() {
+        Nup(new byte[] { 4, 5, 6 });
+        Assert.Contains(BuildId(new byte[] { 4, 5, 6 }), Build("-CheckOnly"));
+        Assert.False(runtime.Ready);
+    }
+
+    [Fact]
+    public void MissingOrEmptyNupFailsPreflight() {
+        foreach (string nup in new[] { Path.Combine(root, "missing.nup"), Nup(new byte[0]) }) {
+            var error = Assert.Throws<InvalidOperationException>(() => PowerShell("Build-Game.ps1", "-InstallDirectory", runtime.Options.Install, "-Nup", nup));
+            Assert.Contains(error.Message.Split('\n'), line => line.StartsWith("Preflight failed."));
+        }
+    }
+
+    [Fact]
+    public void HeadlessPlayLogsASampleThatMetricsShows() {
+        Build();
+        PowerShell("Start-Baseline.ps1", "-InstallDirectory", runtime.Options.Install, "-Vanilla", "-WaitForExit");
+        Assert.DoesNotContain(Log(), line => line.StartsWith("Loaded mod package"));
+        Assert.Matches("^Last session  ·  [0-9.]+ FPS  ·  ", runtime.Metrics());
+    }
+
+    [Fact]
+    public void ProfileLaunchLoadsOnlyEnabledValidPackages() {
+        Build();
+        string mods = runtime.ProfileMods;
+        foreach (string package in new[] { "Better UI", "Old textures", "nul.save" }) Directory.CreateDirectory(Path.Combine(mods, package));
+        PowerShell("Start-Baseline.ps1", "-InstallDirectory", runtime.Options.Install, "-ModDirectory", mods, "-DisabledMods", "Old textures", "-WaitForExit");
+        Assert.Equal(new[] { "Loaded mod package Better UI" }, Log().Where(line => line.StartsWith("Loaded mod package")));
+    }
+
+    [Fact]
+    public void PlayWithoutTheGameFails() {
+        var error = Assert.Throws<InvalidOperationException>(() => PowerShell("Start-Baseline.ps1", "-InstallDirectory", runtime.Options.Install, "-Vanilla"));
+        Assert.Contains("xcde.exe is missing", error.Message);
+    }
+}
+}
