@@ -92,5 +92,90 @@ public sealed class ScriptTests : IDisposable {
         var error = Assert.Throws<InvalidOperationException>(() => PowerShell("Start-Baseline.ps1", "-InstallDirectory", runtime.Options.Install, "-Vanilla"));
         Assert.Contains("xcde.exe is missing", error.Message);
     }
+
+    private string LocalData(params string[] arguments) { return runtime.LocalData(arguments).GetAwaiter().GetResult(); }
+    private string Built(string profile) {
+        Build();
+        runtime.Options.Profile = profile;
+        Directory.CreateDirectory(runtime.ProfileMods);
+        return runtime.ProfileMods;
+    }
+    private string Folder(string name, params string[] files) {
+        foreach (string file in files) { Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, name, file))); File.WriteAllText(Path.Combine(root, name, file), file); }
+        return Path.Combine(root, name);
+    }
+
+    [Fact]
+    public void BackupThenRestoreBringsBackTheEarlierSave() {
+        Build();
+        string backups = runtime.DataPath("save-backups"), save = runtime.RunPath("save");
+        LocalData("backup", "--label", "before-play");
+        Assert.Empty(LocalFiles.Folders(backups));
+        Folder("Game files/save", "slot1.sav");
+        LocalData("backup");
+        string snapshot = Assert.Single(LocalFiles.Folders(backups));
+        File.WriteAllText(Path.Combine(save, "slot1.sav"), "second");
+        File.WriteAllText(Path.Combine(save, "slot2.sav"), "new");
+        LocalData("restore", snapshot);
+        Assert.Equal("slot1.sav", File.ReadAllText(Path.Combine(save, "slot1.sav")));
+        Assert.False(File.Exists(Path.Combine(save, "slot2.sav")));
+        string earlier = LocalFiles.Folders(backups).Last();
+        Assert.EndsWith("-before-restore", earlier);
+        Assert.Equal("second", File.ReadAllText(Path.Combine(backups, earlier, "slot1.sav")));
+    }
+
+    [Fact]
+    public void ImportedRomfsShowsAsAPackage() {
+        string mods = Built("Speedrun");
+        LocalData("import-romfs", "Speedrun", "Better UI", Folder("download", "romfs/menu/title.bntx"));
+        LocalData("import-romfs", "Speedrun", "Better UI", Folder("patch", "romfs/menu/font.bfttf"));
+        Assert.Equal(new[] { "Better UI" }, LocalFiles.Folders(mods));
+        Assert.True(File.Exists(Path.Combine(mods, "Better UI", "romfs", "menu", "title.bntx")));
+        Assert.True(File.Exists(Path.Combine(mods, "Better UI", "romfs", "menu", "font.bfttf")));
+    }
+
+    [Fact]
+    public void CheatsImportOnlyForTheInstalledBuild() {
+        string mods = Built("Speedrun");
+        string installed = File.ReadAllText(runtime.RunPath("launch.env")).Trim().Substring(14);
+        string cheats = Folder("cheats", installed.ToLowerInvariant() + ".txt", "0123456789ABCDEF.txt");
+        foreach (string file in Directory.GetFiles(cheats)) File.WriteAllText(file, "[Infinite HP]\n04000000 00ABCDEF 00000063\n");
+        var error = Assert.Throws<InvalidOperationException>(() => LocalData("import-cheats", "Speedrun", "Cheats", Path.Combine(cheats, "0123456789ABCDEF.txt")));
+        Assert.Contains(installed, error.Message);
+        LocalData("import-cheats", "Speedrun", "Cheats", Path.Combine(cheats, installed.ToLowerInvariant() + ".txt"));
+        Assert.Equal(new[] { installed + ".txt" }, Directory.GetFiles(Path.Combine(mods, "Cheats", "cheats")).Select(Path.GetFileName));
+    }
+
+    [Fact]
+    public void RemovedPackagesNeverCollide() {
+        string mods = Built("Speedrun");
+        foreach (string name in new[] { "Old", "Old-2" }) {
+            Directory.CreateDirectory(Path.Combine(mods, "Old"));
+            LocalData("remove-mod", "Speedrun", "Old");
+            Assert.Empty(LocalFiles.Folders(mods));
+            Assert.Contains(name, LocalFiles.Folders(runtime.DataPath("removed-mods", "Speedrun")));
+        }
+    }
+
+    [Fact]
+    public void ArchivingMovesTheShaderCacheAway() {
+        Build();
+        Folder("Game files/user/shader", "pipeline.bin");
+        LocalData("archive-cache");
+        Assert.False(Directory.Exists(runtime.RunPath("user", "shader")));
+        Assert.True(File.Exists(Path.Combine(runtime.DataPath("shader-cache-archive"), Assert.Single(LocalFiles.Folders(runtime.DataPath("shader-cache-archive"))), "pipeline.bin")));
+        LocalData("archive-cache");
+    }
+
+    [Fact]
+    public void LocalDataRefusesUnknownSnapshotsEmptyPackagesAndFoldersWithoutRomfs() {
+        Built("Speedrun");
+        string download = Folder("download", "menu/title.bntx");
+        Assert.Throws<InvalidOperationException>(() => LocalData("restore", "20260101-000000-000000"));
+        Assert.Throws<InvalidOperationException>(() => LocalData("restore", ".."));
+        Assert.Throws<InvalidOperationException>(() => LocalData("import-romfs", "Speedrun", "", download));
+        Assert.Throws<InvalidOperationException>(() => LocalData("import-romfs", "Speedrun", "Better UI", download));
+        Assert.Empty(LocalFiles.Folders(runtime.ProfileMods));
+    }
 }
 }
