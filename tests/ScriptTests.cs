@@ -24,6 +24,7 @@ public sealed class ScriptTests : IDisposable {
         Process.Start("ln", "-s \"" + Path.Combine(Repo, "stubs", "xcde-baseline") + "\" \"" + Path.Combine(root, ".local", "xcde-baseline") + "\"").WaitForExit();
         runtime = new Runtime(root, Path.Combine(root, "launcher.json"));
         runtime.Options.Install = Path.Combine(root, "Game files");
+        Nup(new byte[] { 1, 2, 3 });
     }
     public void Dispose() { Directory.Delete(root, true); }
     private static string FindRepo(string folder) { return Directory.Exists(Path.Combine(folder, "stubs")) ? folder : FindRepo(Path.GetDirectoryName(folder.TrimEnd('/'))); }
@@ -31,8 +32,7 @@ public sealed class ScriptTests : IDisposable {
     private string PowerShell(string script, params string[] arguments) { return runtime.PowerShell(script, arguments).GetAwaiter().GetResult(); }
     private string Nup(byte[] contents) { string file = Path.Combine(root, "my game.nup"); File.WriteAllBytes(file, contents); return file; }
     private string Build(params string[] extra) {
-        string nup = File.Exists(Path.Combine(root, "my game.nup")) ? Path.Combine(root, "my game.nup") : Nup(new byte[] { 1, 2, 3 });
-        return PowerShell("Build-Game.ps1", new[] { "-InstallDirectory", runtime.Options.Install, "-Nup", nup }.Concat(extra).ToArray());
+        return PowerShell("Build-Game.ps1", new[] { "-InstallDirectory", runtime.Options.Install, "-Nup", Path.Combine(root, "my game.nup") }.Concat(extra).ToArray());
     }
     private static string BuildId(byte[] contents) {
         using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(contents)).Replace("-", "").Substring(0, 16);
