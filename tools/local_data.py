@@ -21,7 +21,8 @@ def has_files(folder):
 
 
 def free_name(folder, name):
-    # Adds -2, -3 and so on until the name is not taken.
+    # Makes the folder, then adds -2, -3 and so on to the name until it is not taken there.
+    os.makedirs(folder, exist_ok=True)
     candidate, number = name, 1
     while os.path.lexists(os.path.join(folder, candidate)):
         number += 1
@@ -96,9 +97,7 @@ elif command == "remove-mod":
     source = package(arguments[0], arguments[1])
     if not os.path.isdir(source):
         sys.exit("There is no package named %s in this profile." % arguments[1])
-    removed = os.path.join(data, "removed-mods", arguments[0])
-    os.makedirs(removed, exist_ok=True)
-    target = free_name(removed, arguments[1])
+    target = free_name(os.path.join(data, "removed-mods", arguments[0]), arguments[1])
     shutil.move(source, target)
     print("Moved %s to the removed mods folder as %s." % (arguments[1], os.path.basename(target)))
 elif command == "archive-cache":
@@ -106,9 +105,7 @@ elif command == "archive-cache":
     if not os.path.isdir(cache):
         print("There is no shader cache to archive.")
     else:
-        archive = os.path.join(data, "shader-cache-archive")
-        os.makedirs(archive, exist_ok=True)
-        target = free_name(archive, stamp())
+        target = free_name(os.path.join(data, "shader-cache-archive"), stamp())
         shutil.move(cache, target)
         print("Shader cache archived as %s; shaders compile again on the next run." % os.path.basename(target))
 else:
