@@ -9,7 +9,7 @@ param(
 $ErrorActionPreference = 'Stop'
 $log = [IO.Path]::Combine($InstallDirectory, 'setup', 'setup.log')
 New-Item -ItemType Directory -Force -Path (Split-Path -Parent $log) | Out-Null
-Add-Content -LiteralPath $log -Value "== $(Get-Date -Format s) $Nup"
+"== $(Get-Date -Format s) $Nup" | Out-File -LiteralPath $log -Append
 function Fail([string]$reason) {
     "Preflight failed. $reason" | Tee-Object -FilePath $log -Append
     exit 1
