@@ -637,7 +637,7 @@ namespace MonadoNext {
   /// "1.50" becomes "1.5".
   /// </summary>
   private static string Number(TextBox box,double low,double high,string name){
-   double value;if(!double.TryParse(box.Text,NumberStyles.Float,CultureInfo.InvariantCulture,out value)||double.IsNaN(value)||value<low||value>high)throw new InvalidOperationException(name+" must be between "+low+" and "+high+".");return value.ToString(CultureInfo.InvariantCulture);
+   double value;if(!double.TryParse(box.Text,NumberStyles.Float,CultureInfo.InvariantCulture,out value)||double.IsNaN(value)||value<low||value>high)throw new InvalidOperationException(name+" must be between "+low.ToString(CultureInfo.InvariantCulture)+" and "+high.ToString(CultureInfo.InvariantCulture)+".");return value.ToString(CultureInfo.InvariantCulture);
   }
   private void ControlsPage(){
    Header("Controls","Tune device prompts and the game’s input mappings.");if(!RequireInstall())return;
@@ -679,7 +679,8 @@ namespace MonadoNext {
    },true),Action("Detect XInput controllers",()=>padLine.Text=Pads.Status())));
 
    // Each bind writes one key straight to controls.ini, outside the version check of the settings
-   // card above.
+   // card above. If the card was current, it takes the new timestamp so the bind is not mistaken
+   // for an outside change.
    StackPanel bindings=Card("Button mappings","Change one keyboard, mouse or controller binding at a time.");
    TextBox key=Row(bindings,"Key or mouse button",Field("E"));
    ComboBox action=Row(bindings,"Keyboard action",Select(new[]{"btn_a","btn_b","btn_x","btn_y","btn_l","btn_r","btn_zl","btn_zr","btn_plus","btn_minus","move_forward","move_back","move_left","move_right","dpad_up","dpad_down","dpad_left","dpad_right","look_up","look_down","look_left","look_right"},"btn_a"));
@@ -687,8 +688,8 @@ namespace MonadoNext {
    ComboBox output=Row(bindings,"Controller output",Select(new[]{"default","A","B","X","Y","L","R","ZL","ZR","PLUS","MINUS","LSTICK","RSTICK","UP","DOWN","LEFT","RIGHT"},"default"));
    // In the bindings.all section the key is the SDL key name and the value is the action. A
    // repeated key name replaces the earlier action.
-   bindings.Children.Add(Buttons(Action("Bind key",()=>{EnsureStopped();string bind=key.Text.Trim();if(!KeyPattern.IsMatch(bind))throw new InvalidOperationException("Enter an SDL key name, such as E, Space, Left Ctrl or Mouse1.");Ini save=new Ini(runtime.RunPath("controls.ini"));save.Set("bindings.all",bind,(string)action.SelectedItem);save.Save();Report(bind+" is bound to "+action.SelectedItem+".");}),
-    Action("Bind controller button",()=>{EnsureStopped();Ini save=new Ini(runtime.RunPath("controls.ini"));save.Set("padmap",(string)button.SelectedItem,(string)output.SelectedItem);save.Save();Report("Controller binding saved.");}),
+   bindings.Children.Add(Buttons(Action("Bind key",()=>{EnsureStopped();string bind=key.Text.Trim();if(!KeyPattern.IsMatch(bind))throw new InvalidOperationException("Enter an SDL key name, such as E, Space, Left Ctrl or Mouse1.");bool current=version==readVersion();Ini save=new Ini(runtime.RunPath("controls.ini"));save.Set("bindings.all",bind,(string)action.SelectedItem);save.Save();if(current)version=readVersion();Report(bind+" is bound to "+action.SelectedItem+".");}),
+    Action("Bind controller button",()=>{EnsureStopped();bool current=version==readVersion();Ini save=new Ini(runtime.RunPath("controls.ini"));save.Set("padmap",(string)button.SelectedItem,(string)output.SelectedItem);save.Save();if(current)version=readVersion();Report("Controller binding saved.");}),
     Action("Open controls file",()=>Open(runtime.RunPath("controls.ini")))));
   }
   private void Mods(){
