@@ -569,7 +569,7 @@ namespace MonadoNext {
     // tile is highlighted.
     GraphicsPreset current=Presets.FirstOrDefault(preset=>string.Equals(preset.Resolution,(string)resolution.SelectedValue,StringComparison.OrdinalIgnoreCase)&&string.Equals(preset.Filter,(string)scale.SelectedValue,StringComparison.OrdinalIgnoreCase));
     presetDetail.Text=current==null?"Custom output and scaling.":current.Detail;
-    for(int index=0;index<Presets.Length;index++){bool match=(object)Presets[index]==(object)current;presetButtons[index].Background=match?Active:ControlColor;presetButtons[index].BorderBrush=match?Accent:Line;}
+    for(int index=0;index<Presets.Length;index++){bool match=Presets[index]==current;presetButtons[index].Background=match?Active:ControlColor;presetButtons[index].BorderBrush=match?Accent:Line;}
    };
    resolution.SelectionChanged+=(sender,e)=>refreshPreset();
    scale.SelectionChanged+=(sender,e)=>refreshPreset();

@@ -230,7 +230,7 @@ internal sealed class SetupProgress {
             TimeSpan elapsed = updated - started;
             // Linear extrapolation from the status timestamps: 25 percent after 10 minutes
             // predicts 30 more minutes after updated_at.
-            if (elapsed.TotalSeconds >= 8) estimatedFinish = updated.AddSeconds((updated - started).TotalSeconds * (1 - fraction) / fraction);
+            if (elapsed.TotalSeconds >= 8) estimatedFinish = updated.AddSeconds(elapsed.TotalSeconds * (1 - fraction) / fraction);
         }
     }
 
@@ -394,10 +394,10 @@ internal sealed class Runtime {
 
     public static Task<string> CheckUpdate() {
         return Task.Run(() => {
-            var r = (HttpWebRequest)WebRequest.Create("https://api.github.com/repos/Ralrenor/xcde-ns2-recomp/releases/latest");
+            var request = (HttpWebRequest)WebRequest.Create("https://api.github.com/repos/Ralrenor/xcde-ns2-recomp/releases/latest");
             // GitHub's API rejects requests without a User-Agent. Both timeouts are 12 seconds.
-            r.Timeout = 12000; r.ReadWriteTimeout = 12000; r.UserAgent = "Monado-Next";
-            using (var response = r.GetResponse()) using (var reader = new StreamReader(response.GetResponseStream())) {
+            request.Timeout = 12000; request.ReadWriteTimeout = 12000; request.UserAgent = "Monado-Next";
+            using (var response = request.GetResponse()) using (var reader = new StreamReader(response.GetResponseStream())) {
                 var data = Json.Deserialize<Dictionary<string, object>>(reader.ReadToEnd());
                 // Returns the release tag text; a reply without tag_name throws.
                 return Convert.ToString(data["tag_name"], CultureInfo.InvariantCulture);
